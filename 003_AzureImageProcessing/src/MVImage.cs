@@ -9,11 +9,9 @@ using System.Runtime.Serialization.Formatters.Binary;
 using System.Drawing.Imaging;
 using System.Windows;
 using System.Windows.Media;
-using Invoke = Azure.Image.Processing.MVOpencvCLR;
 using ImgArithmetic = Azure.Image.Processing.ImageArithmetic;
 using PixelFormat = System.Windows.Media.PixelFormat;
 using System.Diagnostics;
-using VIPLayer.ImageManager;
 using AForge.Imaging;
 
 
