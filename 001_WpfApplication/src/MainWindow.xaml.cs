@@ -22,12 +22,8 @@ using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using Utilities;
-using Azure.ImageProcessingLib;
 using AvalonDockMVVM;
-using NavigationPanel;
-using SendEmailMVVM;
-using PasswordMVVM;
-using Azure.Image.Processing.IO;
+using Azure.Image.Processing;
 
 namespace WpfApplication
 {
@@ -41,13 +37,30 @@ namespace WpfApplication
 
         public string CompanyName { get; set; }
         public string ProductName { get; set; }
-        public string ProductVersion { get; set; }
-        public string CameraFirmwareVersion { get; set; }
-        public string ControlBoardFWVersion { get; set; }
+        /// <summary>
+        /// The versions that VersionInfo shows, kept by the workspace.
+        /// </summary>
+        public string ProductVersion
+        {
+            get { return Workspace.This.SoftwareVersion; }
+            set { Workspace.This.SoftwareVersion = value; }
+        }
+        public string CameraFirmwareVersion
+        {
+            get { return Workspace.This.CameraFirmware; }
+            set { Workspace.This.CameraFirmware = value; }
+        }
+        public string ControlBoardFWVersion
+        {
+            get { return Workspace.This.ControlBoardFirmware; }
+            set { Workspace.This.ControlBoardFirmware = value; }
+        }
         public string CommonAppDataPath { get; set; }
 
         private WindowStateManager _WindowStateManager = null;
+        private MruManager _MruManager = null;
         private bool _IsDragStarted = false;
+        private Point _CropStart;
 
         private static readonly string AdDefaultLayoutResourceName =
                 "WpfApplication.Resources.AdDefaultLayoutFile.xml";
@@ -123,6 +136,7 @@ namespace WpfApplication
                 Workspace.This.CloseAction = new Action(this.Close);
             }
             Loaded += MainWindow_Loaded;
+            Unloaded += MainWindow_Unloaded;
             this.Closing += MainWindow_Closing;
             InitializeMruList();
         }
@@ -189,6 +203,8 @@ namespace WpfApplication
         /// </summary>
         private void InitializeMruList()
         {
+            _MruManager = new MruManager(SettingsManager.ApplicationSettings.RecentFiles, _RecentFilesMenu);
+            _MruManager.FileSelected += mruManager_FileSelected;
         }
 
         /// <summary>
@@ -198,11 +214,97 @@ namespace WpfApplication
         /// <param name="e">File open event arguments.</param>
         private void mruManager_FileSelected(object sender, MruFileOpenEventArgs e)
         {
+            OpenFile(e.FileName);
+        }
+
+        /// <summary>
+        /// Opens the file as a new document and puts it first in the recent files.
+        /// </summary>
+        private void OpenFile(string fileName)
+        {
+            if (Workspace.This.OpenFile(fileName))
+            {
+                _MruManager.Add(fileName);
+            }
         }
 
         #endregion Mru list methods
 
         #region UI Events
+
+        private void OpenButton_Click(object sender, RoutedEventArgs e)
+        {
+            string safeFileName = string.Empty;
+            string fileName = MVImage.SelectImage(ref safeFileName);
+            if (!string.IsNullOrEmpty(fileName))
+            {
+                OpenFile(fileName);
+            }
+        }
+
+        /// <summary>
+        /// Each settings section opens behind the password prompt; a refused prompt leaves the
+        /// buttons as the workspace says.
+        /// </summary>
+        private void SettingsButton_Click(object sender, RoutedEventArgs e)
+        {
+            RibbonRadioButton button = (RibbonRadioButton)sender;
+            PasswordPrompt prompt = new PasswordPrompt { Owner = this };
+            if (prompt.ShowDialog() == true)
+            {
+                Workspace.This.SettingsSection = (SettingsSection)Enum.Parse(typeof(SettingsSection), (string)button.Tag);
+            }
+            else
+            {
+                foreach (RibbonRadioButton settingsButton in new[] { CreateFlatsButton, EmailSettingsButton, ChangePasswordButton })
+                {
+                    BindingOperations.GetBindingExpression(settingsButton, RibbonRadioButton.IsCheckedProperty).UpdateTarget();
+                }
+            }
+        }
+
+        #region Crop
+        private void CropOverlay_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        {
+            Canvas overlay = (Canvas)sender;
+            _CropStart = e.GetPosition(overlay);
+            overlay.Children[0].Visibility = Visibility.Visible;
+            UpdateCropRectangle(overlay, _CropStart);
+            overlay.CaptureMouse();
+        }
+
+        private void CropOverlay_MouseMove(object sender, MouseEventArgs e)
+        {
+            Canvas overlay = (Canvas)sender;
+            if (overlay.IsMouseCaptured)
+            {
+                UpdateCropRectangle(overlay, e.GetPosition(overlay));
+            }
+        }
+
+        private void CropOverlay_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+        {
+            Canvas overlay = (Canvas)sender;
+            if (!overlay.IsMouseCaptured)
+            {
+                return;
+            }
+            overlay.ReleaseMouseCapture();
+            overlay.Children[0].Visibility = Visibility.Collapsed;
+            // The document shows one image pixel per unit, so the rectangle is in image pixels.
+            Workspace.This.CropActiveDocument(new Rect(_CropStart, e.GetPosition(overlay)));
+        }
+
+        private void UpdateCropRectangle(Canvas overlay, Point end)
+        {
+            Rect rect = new Rect(_CropStart, end);
+            Rectangle rectangle = (Rectangle)overlay.Children[0];
+            Canvas.SetLeft(rectangle, rect.X);
+            Canvas.SetTop(rectangle, rect.Y);
+            rectangle.Width = rect.Width;
+            rectangle.Height = rect.Height;
+        }
+        #endregion
 
         /// <summary>
         /// Lets the user choose the annotation text font

@@ -1,7 +1,8 @@
 /*
  * Stand-in for SerialComm.dll, the library of the controller board that MVController drives over a
  * serial port. No board is here: this file keeps the board's state in memory instead. It holds the
- * status of light sources 1 to 9 (id 10 switches UV302 and UV365 together), the absolute positions
+ * status of light sources 1 to 9 and of the trans white lights 11 and 12 (id 10 switches UV302 and
+ * UV365 together), the absolute positions
  * of the focus, aperture and filter motors within their strokes, the door and shelf sensors and a
  * firmware version. Every command but Open fails (returns -1) while the port is closed.
  * SSCOM_Test_SetSensor is not part of the board's library: only tests call it, to set the sensors.
@@ -22,7 +23,7 @@ static uint64_t now_ms(void)
 }
 #endif
 
-#define LIGHT_COUNT 9        /* single lights, ids 1..9 */
+#define LIGHT_COUNT 12       /* single lights, ids 1..9, 11 and 12 */
 #define LIGHT_UV_BOTH 10     /* UV302 (1) and UV365 (2) together */
 #define MOTOR_COUNT 3        /* focus 1, aperture 2, filter 3 */
 #define INFO_FIRMWARE 3
@@ -62,7 +63,7 @@ EXPORT int SSCOM_Close(void)
 
 EXPORT int SSCOM_GetLight_Status(uint32_t id, uint32_t *ret)
 {
-    if (g_port == 0 || id < 1 || id > LIGHT_COUNT)
+    if (g_port == 0 || id < 1 || id > LIGHT_COUNT || id == LIGHT_UV_BOTH)
         return -1;
     if (g_light_until[id] != 0 && now_ms() >= g_light_until[id])
         set_light(id, 0, 0);
@@ -73,7 +74,7 @@ EXPORT int SSCOM_GetLight_Status(uint32_t id, uint32_t *ret)
 /* Turns a light on (until the given time, 0 for no limit) or off; id 10 acts on both UV lights. */
 static int switch_light(uint32_t id, uint32_t on, uint64_t until)
 {
-    if (g_port == 0 || id < 1 || id > LIGHT_UV_BOTH)
+    if (g_port == 0 || id < 1 || id > LIGHT_COUNT)
         return -1;
     if (id == LIGHT_UV_BOTH) {
         set_light(1, on, until);
