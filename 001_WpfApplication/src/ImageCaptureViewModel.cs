@@ -142,7 +142,8 @@ namespace Azure.Application
         public ICommand CaptureCommand { get; private set; }
 
         /// <summary>
-        /// One camera frame of Camera.xml's region at gain GainNormal, as a 16-bit grey image.
+        /// One camera frame of Camera.xml's region at the normal gain (GainType.Normal: GainNormal),
+        /// as a 16-bit grey image.
         /// </summary>
         public WriteableBitmap CaptureFrame(double exposureSec)
         {
