@@ -324,8 +324,8 @@ namespace Azure
         public ICommand CreateFlatCommand { get; private set; }
 
         /// <summary>
-        /// Captures a dark (all lights off) and a flat under the light into the master library, at
-        /// the exposure that brings the flat to half the pixel range.
+        /// Captures a dark (all lights off, shortest exposure) and a flat under the light, at the
+        /// exposure that brings it to half the pixel range, into the master library.
         /// </summary>
         private void CreateFlat(LightingType light)
         {
@@ -338,7 +338,7 @@ namespace Azure
             try
             {
                 SelectedLight = LightType.None;
-                WriteableBitmap dark = ImageCapture.CaptureFrame(ImageCapture.FindExposure(ImageCaptureViewModel.FlatTarget));
+                WriteableBitmap dark = ImageCapture.CaptureFrame(ImageCapture.ExposureMinimum / 1000.0);
                 SelectedLight = (LightType)(light.Position - 1);
                 WriteableBitmap flat = ImageCapture.CaptureFrame(ImageCapture.FindExposure(ImageCaptureViewModel.FlatTarget));
                 MasterLibrary.SetDark(dark);
