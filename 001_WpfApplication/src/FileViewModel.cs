@@ -266,7 +266,8 @@ namespace WpfApplication
                 }
             }
 
-            bool is16Bit = source.Format.BitsPerPixel % 16 == 0;
+            int pixelType = MVImage.GetPixelType(source.Format);
+            bool is16Bit = pixelType == MVImage.P16uC1 || pixelType == MVImage.P16uC3;
             int saturation = is16Bit ? ImageInfo.SaturationThreshold : ImageInfo.SaturationThreshold * 255 / 65535;
             int black, white;
             double gamma;
