@@ -241,8 +241,8 @@ API MVC_BUF_ScaleSingleChannel(const u8 *src, int type, int srcStep, int w, int 
     return 0;
 }
 
-/* Scales a 16-bit image (type 2 to grey, type 4 to RGB, both 8-bit); samples at or above iMax are
- * shown in iColor (0xRRGGBB; grey output takes the mean of its three parts). */
+/* Scales a 16-bit image (type 2 to grey, type 4 to RGB, both 8-bit); a pixel with any sample at or
+ * above iMax is shown in iColor (0xRRGGBB; grey output takes the mean of its three parts). */
 API MVC_BUF_SaturationScale(const u8 *src, int type, int srcStep, int w, int h, int iMax, int iMin, double gamma,
                             u8 *dst, int dstStep, int iColor)
 {
@@ -251,12 +251,16 @@ API MVC_BUF_SaturationScale(const u8 *src, int type, int srcStep, int w, int h, 
     int rgb[3] = { (iColor >> 16) & 255, (iColor >> 8) & 255, iColor & 255 };
     int n = channels(type), grey = (rgb[0] + rgb[1] + rgb[2]) / 3;
     for (int y = 0; y < h; y++)
-        for (int x = 0; x < w; x++)
+        for (int x = 0; x < w; x++) {
+            int saturated = 0;
+            for (int c = 0; c < n; c++)
+                saturated |= get(CROW(src, srcStep, y), type, x, c) >= iMax;
             for (int c = 0; c < n; c++) {
                 int v = get(CROW(src, srcStep, y), type, x, c);
                 ROW(dst, dstStep, y)[x * n + c] =
-                    (u8)(v >= iMax ? (n == 1 ? grey : rgb[c]) : scale8(v, iMax, iMin, gamma, 0, 0));
+                    (u8)(saturated ? (n == 1 ? grey : rgb[c]) : scale8(v, iMax, iMin, gamma, 0, 0));
             }
+        }
     return 0;
 }
 
@@ -342,19 +346,24 @@ API MVC_BUF_Flip(const u8 *src, int type, int srcStep, int w, int h, u8 *dst, in
     return 0;
 }
 
-/* Rotates clockwise by dAngle degrees about the centre into a dstWidth x dstHeight image, nearest
- * pixel; what falls outside the source is 0. */
+/* Rotates counter-clockwise by dAngle degrees about the centre into a dstWidth x dstHeight image, as
+ * MVImage.Rotate sizes it, nearest pixel; what falls outside the source is 0. cos and sin are made exact
+ * at multiples of 90 degrees, so that half-pixel centres round one way and every pixel is kept. */
 API MVC_BUF_Rotate(const u8 *src, int type, int srcStep, int w, int h, u8 *dst, int dw, int dh, int dstStep, double angle)
 {
     if (bad(src, type, w, h) || dst == NULL || dw <= 0 || dh <= 0)
         return -1;
     double a = angle * 3.14159265358979323846 / 180.0, cs = cos(a), si = sin(a);
+    if (fabs(cs - round(cs)) < 1e-9 && fabs(si - round(si)) < 1e-9) {
+        cs = round(cs);
+        si = round(si);
+    }
     double scx = (w - 1) / 2.0, scy = (h - 1) / 2.0, dcx = (dw - 1) / 2.0, dcy = (dh - 1) / 2.0;
     for (int y = 0; y < dh; y++)
         for (int x = 0; x < dw; x++) {
             double dx = x - dcx, dy = y - dcy;
-            int sx = (int)floor(scx + dx * cs + dy * si + 0.5);
-            int sy = (int)floor(scy - dx * si + dy * cs + 0.5);
+            int sx = (int)floor(scx + dx * cs - dy * si + 0.5);
+            int sy = (int)floor(scy + dx * si + dy * cs + 0.5);
             int inside = sx >= 0 && sy >= 0 && sx < w && sy < h;
             for (int c = 0; c < channels(type); c++)
                 put(ROW(dst, dstStep, y), type, x, c, inside ? get(CROW(src, srcStep, sy), type, sx, c) : 0);

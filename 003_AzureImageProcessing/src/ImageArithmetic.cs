@@ -19,10 +19,12 @@ namespace Azure.Image.Processing
         }
 
         /// <summary>
-        /// a + b; both images have the same size and format.
+        /// a + b; both images have the same size and format. A null a (no sum yet) gives b as it is.
         /// </summary>
         public WriteableBitmap AddImage(ref WriteableBitmap a, ref WriteableBitmap b)
         {
+            if (a == null)
+                return b;
             return Combine(a, b, (x, y) => x + y);
         }
 
