@@ -65,7 +65,14 @@ namespace WpfApplication
         public BitmapSource DisplayImage
         {
             get { return _DisplayImage; }
-            private set { _DisplayImage = value; RaisePropertyChanged("DisplayImage"); }
+            private set
+            {
+                if (_DisplayImage != value)
+                {
+                    _DisplayImage = value;
+                    RaisePropertyChanged("DisplayImage");
+                }
+            }
         }
 
         public ImageInfo ImageInfo { get; private set; }
@@ -159,7 +166,10 @@ namespace WpfApplication
         public bool IsManualContrast
         {
             get { return !IsAutoContrast; }
-            set { IsAutoContrast = !value; }
+            set
+            {
+                IsAutoContrast = !value;
+            }
         }
 
         public bool IsInvert

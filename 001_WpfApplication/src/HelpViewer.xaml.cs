@@ -2,14 +2,14 @@ using System.Windows.Controls;
 
 namespace WpfApplication
 {
-    /// <summary>
-    /// The help panel.
-    /// </summary>
-    public partial class HelpViewer : UserControl
-    {
-        public HelpViewer()
-        {
-            InitializeComponent();
-        }
-    }
+	/// <summary>
+	/// Interaction logic for HelpViewer.xaml
+	/// </summary>
+	public partial class HelpViewer : UserControl
+	{
+		public HelpViewer()
+		{
+			InitializeComponent();
+		}
+	}
 }

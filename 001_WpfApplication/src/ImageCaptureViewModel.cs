@@ -64,7 +64,10 @@ namespace Azure.Application
         public int ExposureTimeSec
         {
             get { return _ExposureTime / 1000; }
-            set { ExposureTime = value * 1000 + ExposureTimeMsec; }
+            set
+            {
+                ExposureTime = value * 1000 + ExposureTimeMsec;
+            }
         }
 
         /// <summary>
@@ -73,13 +76,23 @@ namespace Azure.Application
         public int ExposureTimeMsec
         {
             get { return _ExposureTime % 1000; }
-            set { ExposureTime = ExposureTimeSec * 1000 + value; }
+            set
+            {
+                ExposureTime = ExposureTimeSec * 1000 + value;
+            }
         }
 
         public bool IsAutoExposure
         {
             get { return _IsAutoExposure; }
-            set { _IsAutoExposure = value; RaisePropertyChanged("IsAutoExposure"); }
+            set
+            {
+                if (_IsAutoExposure != value)
+                {
+                    _IsAutoExposure = value;
+                    RaisePropertyChanged("IsAutoExposure");
+                }
+            }
         }
 
         /// <summary>
@@ -113,7 +126,14 @@ namespace Azure.Application
         public BitmapSource LiveImage
         {
             get { return _LiveImage; }
-            private set { _LiveImage = value; RaisePropertyChanged("LiveImage"); }
+            private set
+            {
+                if (_LiveImage != value)
+                {
+                    _LiveImage = value;
+                    RaisePropertyChanged("LiveImage");
+                }
+            }
         }
 
         public void StartLive()

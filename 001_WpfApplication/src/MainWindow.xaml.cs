@@ -162,14 +162,22 @@ namespace WpfApplication
 
         void MainWindow_Closing(object sender, CancelEventArgs e)
         {
-            // Live mode is stopped before the controller is finished and the camera disconnected.
-            // In simulation mode the hardware steps are skipped.
-            if (Workspace.This.IsLiveMode)
+            // Close all documents first, return false if abort operation
+            if (!Workspace.This.CloseAll())
+            {
+                // Cancelling keeps the window open with the hardware as it is. The settings are
+                // still saved below.
+                e.Cancel = true;
+            }
+
+            // When the close goes ahead, live mode is stopped before the controller is finished and
+            // the camera disconnected. In simulation mode the hardware steps are skipped.
+            if (!e.Cancel && Workspace.This.IsLiveMode)
             {
                 Workspace.This.TurnOffLiveMode();
             }
 
-            if (!SettingsManager.ApplicationSettings.IsSimulationMode)
+            if (!e.Cancel && !SettingsManager.ApplicationSettings.IsSimulationMode)
             {
                 if (Workspace.This.Controller != null)
                 {
@@ -180,14 +188,6 @@ namespace WpfApplication
                 {
                     Workspace.This.Camera.Disconnect();
                 }
-            }
-
-            // Close all documents, return false if abort operation
-            if (!Workspace.This.CloseAll())
-            {
-                // Cancelling keeps the window open. The steps below still run, so the settings are
-                // saved whether or not the close goes ahead.
-                e.Cancel = true;
             }
 
             //Store current application data path
@@ -381,8 +381,9 @@ namespace WpfApplication
         {
             // Values arriving during a thumb drag are ignored; DragCompleted applies the final
             // value once. Only a value that differs from the current exposure turns auto exposure
-            // off, so a slider update that repeats the current value leaves it on.
-            if (_IsDragStarted == false)
+            // off, so a slider update that repeats the current value leaves it on. Values from before
+            // the slider is loaded (its Minimum binding coercing it at start) are ignored too.
+            if (_IsDragStarted == false && _SliderExposure.IsLoaded)
             {
                 if (Workspace.This.ImageCapture.ExposureTime != (int)_SliderExposure.Value)
                 {

@@ -32,31 +32,66 @@ namespace ImagingSystem.ImageController
         public string SendFrom
         {
             get { return _SendFrom; }
-            set { _SendFrom = value; RaisePropertyChanged("SendFrom"); }
+            set
+            {
+                if (_SendFrom != value)
+                {
+                    _SendFrom = value;
+                    RaisePropertyChanged("SendFrom");
+                }
+            }
         }
 
         public string SmtpServer
         {
             get { return _SmtpServer; }
-            set { _SmtpServer = value; RaisePropertyChanged("SmtpServer"); }
+            set
+            {
+                if (_SmtpServer != value)
+                {
+                    _SmtpServer = value;
+                    RaisePropertyChanged("SmtpServer");
+                }
+            }
         }
 
         public string SmtpPort
         {
             get { return _SmtpPort; }
-            set { _SmtpPort = value; RaisePropertyChanged("SmtpPort"); }
+            set
+            {
+                if (_SmtpPort != value)
+                {
+                    _SmtpPort = value;
+                    RaisePropertyChanged("SmtpPort");
+                }
+            }
         }
 
         public bool IsAuthenticationRequired
         {
             get { return _IsAuthenticationRequired; }
-            set { _IsAuthenticationRequired = value; RaisePropertyChanged("IsAuthenticationRequired"); }
+            set
+            {
+                if (_IsAuthenticationRequired != value)
+                {
+                    _IsAuthenticationRequired = value;
+                    RaisePropertyChanged("IsAuthenticationRequired");
+                }
+            }
         }
 
         public string AuthenticationUser
         {
             get { return _AuthenticationUser; }
-            set { _AuthenticationUser = value; RaisePropertyChanged("AuthenticationUser"); }
+            set
+            {
+                if (_AuthenticationUser != value)
+                {
+                    _AuthenticationUser = value;
+                    RaisePropertyChanged("AuthenticationUser");
+                }
+            }
         }
 
         public ICommand SaveCommand { get; private set; }

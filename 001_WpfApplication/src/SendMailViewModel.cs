@@ -30,13 +30,27 @@ namespace ImagingSystem.ImageController
         public string SendTo
         {
             get { return _SendTo; }
-            set { _SendTo = value; RaisePropertyChanged("SendTo"); }
+            set
+            {
+                if (_SendTo != value)
+                {
+                    _SendTo = value;
+                    RaisePropertyChanged("SendTo");
+                }
+            }
         }
 
         public string Subject
         {
             get { return _Subject; }
-            set { _Subject = value; RaisePropertyChanged("Subject"); }
+            set
+            {
+                if (_Subject != value)
+                {
+                    _Subject = value;
+                    RaisePropertyChanged("Subject");
+                }
+            }
         }
 
         /// <summary>
@@ -71,7 +85,7 @@ namespace ImagingSystem.ImageController
         public ICommand SendCommand { get; private set; }
 
         /// <summary>
-        /// Called when the active document changes.
+        /// Called when the active document changes or is saved.
         /// </summary>
         public void Refresh()
         {

@@ -104,19 +104,40 @@ namespace Azure
         public string SoftwareVersion
         {
             get { return _SoftwareVersion; }
-            set { _SoftwareVersion = value; RaisePropertyChanged("SoftwareVersion"); }
+            set
+            {
+                if (_SoftwareVersion != value)
+                {
+                    _SoftwareVersion = value;
+                    RaisePropertyChanged("SoftwareVersion");
+                }
+            }
         }
 
         public string CameraFirmware
         {
             get { return _CameraFirmware; }
-            set { _CameraFirmware = value; RaisePropertyChanged("CameraFirmware"); }
+            set
+            {
+                if (_CameraFirmware != value)
+                {
+                    _CameraFirmware = value;
+                    RaisePropertyChanged("CameraFirmware");
+                }
+            }
         }
 
         public string ControlBoardFirmware
         {
             get { return _ControlBoardFirmware; }
-            set { _ControlBoardFirmware = value; RaisePropertyChanged("ControlBoardFirmware"); }
+            set
+            {
+                if (_ControlBoardFirmware != value)
+                {
+                    _ControlBoardFirmware = value;
+                    RaisePropertyChanged("ControlBoardFirmware");
+                }
+            }
         }
 
         public bool IsSimulationMode
@@ -124,8 +145,11 @@ namespace Azure
             get { return SettingsManager.ApplicationSettings.IsSimulationMode; }
             set
             {
-                SettingsManager.ApplicationSettings.IsSimulationMode = value;
-                RaisePropertyChanged("IsSimulationMode");
+                if (SettingsManager.ApplicationSettings.IsSimulationMode != value)
+                {
+                    SettingsManager.ApplicationSettings.IsSimulationMode = value;
+                    RaisePropertyChanged("IsSimulationMode");
+                }
             }
         }
 
@@ -140,13 +164,27 @@ namespace Azure
         public bool IsControlBoardConnected
         {
             get { return _IsControlBoardConnected; }
-            set { _IsControlBoardConnected = value; RaisePropertyChanged("IsControlBoardConnected"); }
+            set
+            {
+                if (_IsControlBoardConnected != value)
+                {
+                    _IsControlBoardConnected = value;
+                    RaisePropertyChanged("IsControlBoardConnected");
+                }
+            }
         }
 
         public bool IsCameraConnected
         {
             get { return _IsCameraConnected; }
-            set { _IsCameraConnected = value; RaisePropertyChanged("IsCameraConnected"); }
+            set
+            {
+                if (_IsCameraConnected != value)
+                {
+                    _IsCameraConnected = value;
+                    RaisePropertyChanged("IsCameraConnected");
+                }
+            }
         }
 
         /// <summary>
@@ -205,7 +243,8 @@ namespace Azure
         #region Light source
 
         /// <summary>
-        /// One light is on at a time; choosing one turns the others off, None turns all off.
+        /// One light is on at a time; choosing one turns the others off, None turns all off. Each set
+        /// switches the lights, even to the same light, so Create Flats can be sure they are off.
         /// </summary>
         public LightType SelectedLight
         {
@@ -258,13 +297,27 @@ namespace Azure
         public bool IsTransWhiteEnabled
         {
             get { return _IsTransWhiteEnabled; }
-            set { _IsTransWhiteEnabled = value; RaisePropertyChanged("IsTransWhiteEnabled"); }
+            set
+            {
+                if (_IsTransWhiteEnabled != value)
+                {
+                    _IsTransWhiteEnabled = value;
+                    RaisePropertyChanged("IsTransWhiteEnabled");
+                }
+            }
         }
 
         public int TransWhiteAutoThreshold
         {
             get { return _TransWhiteAutoThreshold; }
-            set { _TransWhiteAutoThreshold = value; RaisePropertyChanged("TransWhiteAutoThreshold"); }
+            set
+            {
+                if (_TransWhiteAutoThreshold != value)
+                {
+                    _TransWhiteAutoThreshold = value;
+                    RaisePropertyChanged("TransWhiteAutoThreshold");
+                }
+            }
         }
 
         #endregion
@@ -274,7 +327,7 @@ namespace Azure
         public ImageCaptureViewModel ImageCapture { get; private set; }
 
         /// <summary>
-        /// The live viewer shows camera frames while this is on.
+        /// The live viewer shows camera frames while this is on; turning it on closes the other panels.
         /// </summary>
         public bool IsLiveMode
         {
@@ -284,19 +337,26 @@ namespace Azure
                 if (value && !IsCameraReady)
                 {
                     MessageBox.Show("The camera is not connected.", "Capture");
-                    value = false;
+                    // The Capture button goes back off.
+                    RaisePropertyChanged("IsLiveMode");
+                    return;
                 }
-                _IsLiveMode = value;
-                if (value)
+                if (_IsLiveMode != value)
                 {
-                    ImageCapture.StartLive();
+                    _IsLiveMode = value;
+                    if (value)
+                    {
+                        IsShowSendMail = false;
+                        SettingsSection = SettingsSection.None;
+                        ImageCapture.StartLive();
+                    }
+                    else
+                    {
+                        ImageCapture.StopLive();
+                    }
+                    RaisePropertyChanged("IsLiveMode");
+                    RaisePropertyChanged("IsShowDocuments");
                 }
-                else
-                {
-                    ImageCapture.StopLive();
-                }
-                RaisePropertyChanged("IsLiveMode");
-                RaisePropertyChanged("IsShowDocuments");
             }
         }
 
@@ -318,7 +378,14 @@ namespace Azure
         public string FlatStatus
         {
             get { return _FlatStatus; }
-            set { _FlatStatus = value; RaisePropertyChanged("FlatStatus"); }
+            set
+            {
+                if (_FlatStatus != value)
+                {
+                    _FlatStatus = value;
+                    RaisePropertyChanged("FlatStatus");
+                }
+            }
         }
 
         public ICommand CreateFlatCommand { get; private set; }
@@ -448,6 +515,7 @@ namespace Azure
             try
             {
                 document.Save(fileName);
+                SendMail.Refresh();
                 return true;
             }
             catch (Exception ex)
@@ -559,7 +627,14 @@ namespace Azure
         public bool IsCropMode
         {
             get { return _IsCropMode; }
-            set { _IsCropMode = value; RaisePropertyChanged("IsCropMode"); }
+            set
+            {
+                if (_IsCropMode != value)
+                {
+                    _IsCropMode = value;
+                    RaisePropertyChanged("IsCropMode");
+                }
+            }
         }
 
         /// <summary>
@@ -582,13 +657,27 @@ namespace Azure
         public bool IsShowImageInfo
         {
             get { return _IsShowImageInfo; }
-            set { _IsShowImageInfo = value; RaisePropertyChanged("IsShowImageInfo"); }
+            set
+            {
+                if (_IsShowImageInfo != value)
+                {
+                    _IsShowImageInfo = value;
+                    RaisePropertyChanged("IsShowImageInfo");
+                }
+            }
         }
 
         public bool IsShowGrid
         {
             get { return _IsShowGrid; }
-            set { _IsShowGrid = value; RaisePropertyChanged("IsShowGrid"); }
+            set
+            {
+                if (_IsShowGrid != value)
+                {
+                    _IsShowGrid = value;
+                    RaisePropertyChanged("IsShowGrid");
+                }
+            }
         }
 
         #endregion
@@ -602,12 +691,15 @@ namespace Azure
             get { return _SelectedLineWidth; }
             set
             {
-                _SelectedLineWidth = value;
-                if (ActiveDocument != null && value != null)
+                if (_SelectedLineWidth != value)
                 {
-                    ActiveDocument.DrawingCanvas.LineWidth = value.Pixel;
+                    _SelectedLineWidth = value;
+                    if (ActiveDocument != null && value != null)
+                    {
+                        ActiveDocument.DrawingCanvas.LineWidth = value.Pixel;
+                    }
+                    RaisePropertyChanged("SelectedLineWidth");
                 }
-                RaisePropertyChanged("SelectedLineWidth");
             }
         }
 
@@ -616,12 +708,15 @@ namespace Azure
             get { return _AnnotationColor; }
             set
             {
-                _AnnotationColor = value;
-                if (ActiveDocument != null && value != null)
+                if (_AnnotationColor != value)
                 {
-                    ActiveDocument.DrawingCanvas.ObjectColor = value.Value;
+                    _AnnotationColor = value;
+                    if (ActiveDocument != null && value != null)
+                    {
+                        ActiveDocument.DrawingCanvas.ObjectColor = value.Value;
+                    }
+                    RaisePropertyChanged("AnnotationColor");
                 }
-                RaisePropertyChanged("AnnotationColor");
             }
         }
 
@@ -631,14 +726,25 @@ namespace Azure
 
         public SendMailViewModel SendMail { get; private set; }
 
+        /// <summary>
+        /// Only one of the send-mail, settings and live-viewer panels shows at a time.
+        /// </summary>
         public bool IsShowSendMail
         {
             get { return _IsShowSendMail; }
             set
             {
-                _IsShowSendMail = value;
-                RaisePropertyChanged("IsShowSendMail");
-                RaisePropertyChanged("IsShowDocuments");
+                if (_IsShowSendMail != value)
+                {
+                    _IsShowSendMail = value;
+                    if (value)
+                    {
+                        IsLiveMode = false;
+                        SettingsSection = SettingsSection.None;
+                    }
+                    RaisePropertyChanged("IsShowSendMail");
+                    RaisePropertyChanged("IsShowDocuments");
+                }
             }
         }
 
@@ -647,10 +753,18 @@ namespace Azure
             get { return _SettingsSection; }
             set
             {
-                _SettingsSection = value;
-                RaisePropertyChanged("SettingsSection");
-                RaisePropertyChanged("IsShowSettings");
-                RaisePropertyChanged("IsShowDocuments");
+                if (_SettingsSection != value)
+                {
+                    _SettingsSection = value;
+                    if (value != SettingsSection.None)
+                    {
+                        IsLiveMode = false;
+                        IsShowSendMail = false;
+                    }
+                    RaisePropertyChanged("SettingsSection");
+                    RaisePropertyChanged("IsShowSettings");
+                    RaisePropertyChanged("IsShowDocuments");
+                }
             }
         }
 

@@ -43,7 +43,7 @@ namespace Azure.Image.Processing
                 bitmapImg.BeginInit();
 
                 bitmapImg.UriSource = new Uri(sFileName, UriKind.RelativeOrAbsolute);
-                bitmapImg.CacheOption = BitmapCacheOption.None;
+                bitmapImg.CacheOption = BitmapCacheOption.OnLoad;
                 bitmapImg.CreateOptions = BitmapCreateOptions.PreservePixelFormat | BitmapCreateOptions.IgnoreImageCache;
                 bitmapImg.EndInit();
                 bitmapImg.Freeze();
@@ -361,7 +361,7 @@ namespace Azure.Image.Processing
             BitmapMetadata metadata = null;
             try
             {
-                decoder = BitmapFrame.Create(new Uri(filename));
+                decoder = BitmapFrame.Create(new Uri(filename), BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
 
                 if (decoder != null)
                 {
