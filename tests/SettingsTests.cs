@@ -1,6 +1,9 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
 using Utilities;
 using WpfApplication;
 using Xunit;
@@ -15,6 +18,7 @@ namespace Tests
     {
         private readonly string _Folder = Path.Combine(Path.GetTempPath(), "settings-" + Guid.NewGuid());
         private readonly string _PreviousPath = SettingsManager.ApplicationDataPath;
+        private readonly CultureInfo _PreviousCulture = CultureInfo.CurrentCulture;
 
         public SettingsTests()
         {
@@ -25,6 +29,7 @@ namespace Tests
         public void Dispose()
         {
             SettingsManager.ApplicationDataPath = _PreviousPath;
+            CultureInfo.CurrentCulture = _PreviousCulture;
             Directory.Delete(_Folder, true);
         }
 
@@ -54,7 +59,11 @@ namespace Tests
                 <SMTPServer>localhost</SMTPServer><SMTPPort>2525</SMTPPort><SMTPAuthenUser>lab</SMTPAuthenUser>
                 <SMTPAuthenPWD>secret</SMTPAuthenPWD><SMTPAuthenRequired>True</SMTPAuthenRequired></SMTPSettings></EmailSettings>");
             var config = SettingsManager.ImagingSystemSettings;
-            int apertures = config.ApertureTypeOptions.Count, applications = config.Applications.Count;
+            // a locale whose decimal separator is a comma reads the file's periods all the same
+            CultureInfo comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            comma.NumberFormat.NumberDecimalSeparator = ",";
+            comma.NumberFormat.NumberGroupSeparator = ".";
+            CultureInfo.CurrentCulture = comma;
 
             SettingsManager.LoadConfigFiles();
 
@@ -65,12 +74,10 @@ namespace Tests
             Assert.Equal(new[] { "EtBr", "SYBR" }, config.FilterWheelTypeOptions.Select(f => f.DisplayName));
             Assert.Equal(new[] { 1, 11 }, config.LightingTypeOptions.Select(l => l.LightCode));
             Assert.Equal(5, config.LightingTypeOptions[1].Position);
-            Assert.Equal(apertures + 1, config.ApertureTypeOptions.Count);
-            Assert.Equal(2.5, config.ApertureTypeOptions.Last().FStop);
+            Assert.Equal(2.5, config.ApertureTypeOptions.Single().FStop);
             Assert.Equal((5, 6, 7), (config.GainNormal, config.GainBrightBands, config.GainFaintBands));
             Assert.True(config.IsDarkCorrection && config.IsFlatCorrection);
-            Assert.Equal(applications + 1, config.Applications.Count);
-            var application = config.Applications.Last();
+            var application = config.Applications.Single();
             Assert.Equal(("Gel", 0.5, 20.0, 3, true), (application.Name, application.MinExposure, application.MaxExposure,
                                                         application.ApertureType, application.IsApplyDynamicTransWhiteFlat));
             // the last camera setting wins
@@ -92,7 +99,7 @@ namespace Tests
 
             // no EmailSettings.xml: the e-mail values stay
             SettingsManager.LoadConfigFiles();
-            var application = SettingsManager.ImagingSystemSettings.Applications.Last();
+            var application = SettingsManager.ImagingSystemSettings.Applications.Single();
             Assert.Equal(("Undefined", 1e-3, 10.0, 2, false), (application.Name, application.MinExposure, application.MaxExposure,
                                                                 application.ApertureType, application.IsApplyDynamicTransWhiteFlat));
             Assert.Equal("kept.example.org", mail.SMTPServer);
@@ -150,9 +157,17 @@ namespace Tests
             Assert.True(viewModel.ChangePasswordCommand.CanExecute(null));
             viewModel.ChangePasswordCommand.Execute(null);
 
-            Assert.Equal(EncryptDecrypt.EncryptString("new"), SettingsManager.ApplicationSettings.PasswordHash);
+            // stored as a salted one-way hash: the same password never gives the same text twice
+            string stored = SettingsManager.ApplicationSettings.PasswordHash;
+            Assert.True(EncryptDecrypt.VerifyString("new", stored));
+            Assert.NotEqual(EncryptDecrypt.EncryptString("new"), stored);
             Assert.Equal("Password successfully changed.", viewModel.PasswordValidationStatus);
             Assert.Equal(string.Empty, viewModel.OldPassword);
+
+            // a Settings.xml written before the salt holds the plain SHA-256 hash, which still opens
+            SettingsManager.ApplicationSettings.PasswordHash = Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes("new")));
+            viewModel.OldPassword = "new";
+            Assert.Null(viewModel["OldPassword"]);
         }
     }
 }

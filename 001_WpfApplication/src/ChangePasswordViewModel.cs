@@ -123,9 +123,9 @@ namespace WpfApplication
                 {
                     var CurrentPassword = SettingsManager.ApplicationSettings.PasswordHash;
 
-                    // The stored PasswordHash must come from the same EncryptString call, as
-                    // ExecuteChangePasswordCommand writes it.
-                    if (!EncryptDecrypt.EncryptString(_OldPassword).Equals(CurrentPassword))
+                    // The stored PasswordHash is a salted hash, as ExecuteChangePasswordCommand
+                    // writes it, so the old password is checked against it, not hashed again.
+                    if (!EncryptDecrypt.VerifyString(_OldPassword, CurrentPassword))
                     {
                         result = "Old password does not match.";
                         _IsOldPasswordConfirmed = false;
@@ -242,6 +242,8 @@ namespace WpfApplication
             // Workaround for tablets without a flip-out keyboard
             string virtualKeyboard = System.IO.Path.Combine(@"C:\Program Files\Common Files\Microsoft Shared\ink", "TabTip.exe");
             System.Diagnostics.Process tablettip = System.Diagnostics.Process.Start(virtualKeyboard);
+            // The keyboard keeps running; only this handle to it is released.
+            tablettip?.Dispose();
         }
 
         protected bool CanExecuteShowKeyboardCommand(object parameter)

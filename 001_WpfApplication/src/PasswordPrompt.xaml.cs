@@ -59,26 +59,24 @@ namespace WpfApplication
 			string fileName = @"TabTip.exe";
 			string file = Path.Combine(path, fileName);
 			// The path is fixed; if TabTip.exe is not there, Process.Start throws, and because
-			// Window_Loaded calls this, so does showing the prompt.
-			Process.Start(file);
+			// Window_Loaded calls this, so does showing the prompt. The keyboard keeps running;
+			// only this handle to it is released.
+			Process.Start(file)?.Dispose();
 		}
 
 		/// <summary>
-		/// Encrypt textbox string and then make sure it matches the stored encrypted password
+		/// Make sure the textbox string matches the stored salted password hash
 		/// </summary>
 		private void _OKBtn_Click(object sender, RoutedEventArgs e)
 		{
 			// Clears any earlier error so a failed attempt never shows a stale message.
 			_StatusTextBlock.Text = string.Empty;
 
-			//Compare the password with their encrypted version to see if it matches
+			//Compare the password with the stored hash to see if it matches
 			string savedPasswordHash = SettingsManager.ApplicationSettings.PasswordHash;
-			// The entered text is encrypted the same way as the stored value, so a match needs
-			// EncryptString to give the same output for the same input.
-			string enteredPassword = EncryptDecrypt.EncryptString(_PasswordBox.Password);
 
 			// Check for a match
-			if (savedPasswordHash == enteredPassword)
+			if (EncryptDecrypt.VerifyString(_PasswordBox.Password, savedPasswordHash))
 			{
 				this.DialogResult = true;
 				this.Close();

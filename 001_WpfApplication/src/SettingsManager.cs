@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Xml.XPath;
 using System.Collections.Generic;
@@ -224,6 +225,8 @@ namespace WpfApplication
         {
             configSettings.LightingTypeOptions.Clear();
             configSettings.FilterWheelTypeOptions.Clear();
+            configSettings.ApertureTypeOptions.Clear();
+            configSettings.Applications.Clear();
 
             string filePath = Path.Combine(applicationDataPath, configFilename);
 
@@ -315,9 +318,8 @@ namespace WpfApplication
                 ApertureType apertureTypes = new ApertureType();
 
                 apertureTypes.Position = int.Parse(nav.GetAttribute("Position", ""));
-                // double.Parse uses the current culture, so the decimal separator in the file must
-                // match the machine's locale.
-                apertureTypes.FStop = double.Parse(nav.GetAttribute("FStop", ""));
+                // The file's decimals use a period on every machine, whatever its locale.
+                apertureTypes.FStop = double.Parse(nav.GetAttribute("FStop", ""), CultureInfo.InvariantCulture);
                 apertureTypes.DisplayName = nav.GetAttribute("DisplayName", ""); ;
 
                 configSettings.ApertureTypeOptions.Add(apertureTypes);
@@ -372,8 +374,8 @@ namespace WpfApplication
                     // object.
                     app = new SystemApplication();
                     app.Name = nav.GetAttribute("Name", "");
-                    app.MinExposure = double.Parse(node.Current.GetAttribute("MinExposure",""));
-                    app.MaxExposure = double.Parse(node.Current.GetAttribute("MaxExposure",""));
+                    app.MinExposure = double.Parse(node.Current.GetAttribute("MinExposure",""), CultureInfo.InvariantCulture);
+                    app.MaxExposure = double.Parse(node.Current.GetAttribute("MaxExposure",""), CultureInfo.InvariantCulture);
                     app.ApertureType = int.Parse(node.Current.GetAttribute("ApertureType",""));
                     app.IsApplyDynamicTransWhiteFlat = Boolean.Parse(node.Current.GetAttribute("ApplyDynamicTransWhiteFlat", ""));
                 }
@@ -447,20 +449,25 @@ namespace WpfApplication
                     if (emailSettings.Count() > 0)
                     {
                         // With several SMTPSettings elements, the last one wins. A missing child
-                        // element makes .Value throw; the empty catch swallows it, and the fields
-                        // assigned before it keep their new values.
+                        // element makes .Value throw before any field is assigned; the empty catch
+                        // swallows it, and the settings keep their previous values.
                         foreach (XElement setting in emailSettings)
                         {
-                            sendMailSettings.SendFrom = setting.Element("EmailAddress").Value;
-                            sendMailSettings.SMTPServer = setting.Element("SMTPServer").Value;
-                            sendMailSettings.SMTPPort = setting.Element("SMTPPort").Value;
-                            sendMailSettings.SMTPAuthenticationUser = setting.Element("SMTPAuthenUser").Value;
-                            sendMailSettings.SMTPAuthenticationPwd = setting.Element("SMTPAuthenPWD").Value;
+                            string sendFrom = setting.Element("EmailAddress").Value;
+                            string server = setting.Element("SMTPServer").Value;
+                            string port = setting.Element("SMTPPort").Value;
+                            string user = setting.Element("SMTPAuthenUser").Value;
+                            string pwd = setting.Element("SMTPAuthenPWD").Value;
                             
                             bool authen = false;
                             // TryParse is case-insensitive, so "True" and "true" both give true.
                             // Unparsable text such as "yes" leaves authen false.
                             Boolean.TryParse(setting.Element("SMTPAuthenRequired").Value, out authen);
+                            sendMailSettings.SendFrom = sendFrom;
+                            sendMailSettings.SMTPServer = server;
+                            sendMailSettings.SMTPPort = port;
+                            sendMailSettings.SMTPAuthenticationUser = user;
+                            sendMailSettings.SMTPAuthenticationPwd = pwd;
                             sendMailSettings.IsAuthenticationRequired = authen;
                         }
                     }

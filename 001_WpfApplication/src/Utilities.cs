@@ -50,14 +50,42 @@ namespace Utilities
     public static class EncryptDecrypt
     {
         /// <summary>
-        /// One-way: the SHA-256 hash of the text's UTF-8 bytes, in Base64. The same text always
-        /// gives the same string.
+        /// One-way: a new random salt and the PBKDF2 (SHA-256) hash of the text with it, both in
+        /// Base64, as "salt:hash". The same text gives a new string each time, so check a text
+        /// against a stored one with VerifyString.
         /// </summary>
         public static string EncryptString(string text)
         {
-            using (SHA256 sha = SHA256.Create())
+            byte[] salt = new byte[16];
+            using (RandomNumberGenerator random = RandomNumberGenerator.Create())
             {
-                return Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(text ?? string.Empty)));
+                random.GetBytes(salt);
+            }
+            return Convert.ToBase64String(salt) + ":" + Hash(text, salt);
+        }
+
+        /// <summary>
+        /// True when the text is the one hashed into the stored string. A stored string without a
+        /// salt is the plain SHA-256 hash, in Base64, that Settings.xml held before.
+        /// </summary>
+        public static bool VerifyString(string text, string stored)
+        {
+            string[] parts = (stored ?? string.Empty).Split(':');
+            if (parts.Length != 2)
+            {
+                using (SHA256 sha = SHA256.Create())
+                {
+                    return Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(text ?? string.Empty))) == stored;
+                }
+            }
+            return Hash(text, Convert.FromBase64String(parts[0])) == parts[1];
+        }
+
+        private static string Hash(string text, byte[] salt)
+        {
+            using (Rfc2898DeriveBytes pbkdf2 = new Rfc2898DeriveBytes(Encoding.UTF8.GetBytes(text ?? string.Empty), salt, 10000, HashAlgorithmName.SHA256))
+            {
+                return Convert.ToBase64String(pbkdf2.GetBytes(32));
             }
         }
     }

@@ -19,11 +19,8 @@ namespace Azure.Controller
         {
         }
 
-        /// <summary>
-        /// This constructor does not pass info and context to the base, so serialized base fields
-        /// are not restored.
-        /// </summary>
         protected MVException(SerializationInfo info, StreamingContext context)
+            : base(info, context)
         {
         }
     }

@@ -6,6 +6,7 @@ using System.Runtime.InteropServices;
 using System.IO;
 using Microsoft.Win32;
 using System.Runtime.Serialization.Formatters.Binary;
+using System.Runtime.Serialization;
 using System.Drawing.Imaging;
 using System.Windows;
 using System.Windows.Media;
@@ -222,9 +223,9 @@ namespace Azure.Image.Processing
                     {
                         BmpEncoder.Save(stream);
                     }
-                    catch (Exception e)
+                    catch (Exception)
                     {
-                        System.Windows.MessageBox.Show(e.Message.ToString());
+                        throw;
                     }
                 }
                 else if (iFileType == 2)//JPEG
@@ -430,10 +431,27 @@ namespace Azure.Image.Processing
                 return null;
             }
             MemoryStream ms = new MemoryStream();
-            BinaryFormatter bf = new BinaryFormatter();
+            BinaryFormatter bf = new BinaryFormatter { Binder = new ImageInfoBinder() };
             ms.Write(arrBytes, 0, arrBytes.Length);
             ms.Seek(0, SeekOrigin.Begin);
             return bf.Deserialize(ms);
+        }
+
+        /// <summary>
+        /// Lets the metadata bytes hold ImageInfo and its channel type alone; any other type
+        /// throws instead of being created.
+        /// </summary>
+        private sealed class ImageInfoBinder : SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type type = typeof(ImageInfo).Assembly.GetType(typeName);
+                if (type != typeof(ImageInfo) && type != typeof(ImageChannelType))
+                {
+                    throw new SerializationException("Unexpected type in image metadata: " + typeName);
+                }
+                return type;
+            }
         }
 
 
@@ -1706,6 +1724,7 @@ namespace Azure.Image.Processing
                     {
                         nMaxfreqh = nHist[i]; nMaxfreqv = i;
                     }
+                nMaxfreqv = (int)((nMaxfreqv + 0.5) * 21.845);
 
                 int MinValue = Min(srcBitmap);
                 int MaxValue = Max(srcBitmap);
@@ -1991,9 +2010,10 @@ namespace Azure.Image.Processing
                 BmpBitmapEncoder enc = new BmpBitmapEncoder();
                 enc.Frames.Add(BitmapFrame.Create(bitmapImage));
                 enc.Save(outStream);
-                System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(outStream);
-
-                return new System.Drawing.Bitmap(bitmap);
+                using (System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(outStream))
+                {
+                    return new System.Drawing.Bitmap(bitmap);
+                }
             }
         }
 
@@ -2401,14 +2421,15 @@ namespace Azure.Image.Processing
             WriteableBitmap destImage = srcImage.Clone();
             //srcData
             ushort* src = (ushort*)destImage.BackBuffer.ToPointer();
+            int stride = destImage.BackBufferStride / 2;
 
             destImage.Lock();
             for (int i = 0; i < height; i++)
             {
                 for (int j = 0; j < width; j++)
                 {
-                    if ((src + j)[width * i] != 0)
-                        (src + j)[width * i] = 1;
+                    if ((src + j)[stride * i] != 0)
+                        (src + j)[stride * i] = 1;
                 }
             }
             destImage.Unlock();
@@ -2431,13 +2452,14 @@ namespace Azure.Image.Processing
             WriteableBitmap destImage = srcImage.Clone();
             //srcData
             ushort* src = (ushort*)destImage.BackBuffer.ToPointer();
+            int stride = destImage.BackBufferStride / 2;
 
             destImage.Lock();
             for (int i = 0; i < height; i++)
             {
                 for (int j = 0; j < width; j++)
                 {
-                    (src + j)[width * i] = (ushort)System.Math.Abs(1-(src + j)[width * i]);
+                    (src + j)[stride * i] = (ushort)System.Math.Abs(1-(src + j)[stride * i]);
                 }
             }
             destImage.Unlock();
@@ -2533,6 +2555,7 @@ namespace Azure.Image.Processing
             }
 
             blobsInfo = null;
+            bit.Dispose();
 
             //convert bit to gray16, 8bit to 16bit
             if (curBlob != null)
@@ -2668,9 +2691,11 @@ namespace Azure.Image.Processing
             WriteableBitmap destImage = srcImage.Clone();
             //srcData
             ushort* src = (ushort*)destImage.BackBuffer.ToPointer();
+            int stride = destImage.BackBufferStride / 2;
 
             //borderData
             ushort* border = (ushort*)borderImage.BackBuffer.ToPointer();
+            int borderStride = borderImage.BackBufferStride / 2;
 
             destImage.Lock();
             borderImage.Lock();
@@ -2679,9 +2704,9 @@ namespace Azure.Image.Processing
                 for (int j = 0; j < width; j++)
                 {
                     //congeal the spoil
-                    if ((border + j)[width * i] != 0)
+                    if ((border + j)[borderStride * i] != 0)
                     {
-                        (src + j)[width * i] = 0;
+                        (src + j)[stride * i] = 0;
                     }
                 }
             }
@@ -2767,6 +2792,7 @@ namespace Azure.Image.Processing
             }
 
             blobsInfo = null;
+            bit.Dispose();
             WriteableBitmap ret = null;
             if (curBlob != null)
             {
@@ -2854,6 +2880,7 @@ namespace Azure.Image.Processing
             }
 
             blobsInfo = null;
+            bit.Dispose();
 
             WriteableBitmap ret = null;
             if (curBlob != null)
@@ -3101,15 +3128,17 @@ namespace Azure.Image.Processing
             WriteableBitmap destImage = srcImage.Clone();
             //srcData
             ushort* src = (ushort*)destImage.BackBuffer.ToPointer();
+            // rows are BackBufferStride bytes apart, which is more than width pixels when padded
+            int stride = destImage.BackBufferStride / 2;
 
             destImage.Lock();
             for (int i = 0; i < height; i++)
             {
                 for (int j = 0; j < width; j++)
                 {
-                    if ((src + j)[width * i] > (int)dThreshold)
+                    if ((src + j)[stride * i] > (int)dThreshold)
                     {
-                        (src + j)[width * i] = (ushort)dMean;
+                        (src + j)[stride * i] = (ushort)dMean;
                     }
                 }
             }

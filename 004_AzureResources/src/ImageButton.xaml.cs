@@ -67,7 +67,7 @@ namespace Azure.Resources
             NormalBtnSourceProperty = DependencyProperty.RegisterAttached(
               "NormalBtnSource",
               typeof(ImageSource),
-              typeof(ImageToggleButton),
+              typeof(ImageButton),
               NormalImgSourceMetadata);
             #endregion
 
@@ -76,7 +76,7 @@ namespace Azure.Resources
             PressBtnSourceProperty = DependencyProperty.RegisterAttached(
               "PressBtnSource",
               typeof(ImageSource),
-              typeof(ImageToggleButton),
+              typeof(ImageButton),
               CheckedImgSourceMetadata);
             #endregion
 
@@ -85,7 +85,7 @@ namespace Azure.Resources
             DisableBtnSourceProperty = DependencyProperty.RegisterAttached(
               "DisableBtnSource",
               typeof(ImageSource),
-              typeof(ImageToggleButton),
+              typeof(ImageButton),
               DisableImgSourceMetadata);
             #endregion
         }
