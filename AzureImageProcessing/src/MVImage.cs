@@ -64,7 +64,7 @@ namespace Azure.Image.Processing
 
         public static void Save(FileStream stream, int iType, BitmapSource src)
         {
-             if (iType == 3)//BMP
+             if (iType == BMP_FILE)
 		    {
 			    BmpBitmapEncoder BmpEncoder = new BmpBitmapEncoder();
 			    BitmapFrame Frame = BitmapFrame.Create(src);
@@ -80,7 +80,7 @@ namespace Azure.Image.Processing
 				    System.Windows.MessageBox.Show(e.Message.ToString());
 			    }
 		    }
-		    else if (iType == 2)//JPEG
+		    else if (iType == JPG_FILE)
 		    {
 			    JpegBitmapEncoder JpgEncoder = new JpegBitmapEncoder();
 			    BitmapFrame Frame = BitmapFrame.Create(src);
@@ -96,7 +96,7 @@ namespace Azure.Image.Processing
 				    System.Windows.MessageBox.Show(e.Message.ToString());
 			    }
 		    }
-		    else if (iType == 1)//TIFF
+		    else if (iType == TIFF_FILE)
 		    {
 			    TiffBitmapEncoder TiffEncoder = new TiffBitmapEncoder();
 			    TiffEncoder.Compression = TiffCompressOption.None;
@@ -118,7 +118,7 @@ namespace Azure.Image.Processing
 
         public static void Save(FileStream stream, int iFileType, BitmapSource srcImage, bool bCompressed)
         {
-		      if (iFileType == 3)//BMP
+		      if (iFileType == BMP_FILE)
 		      {
 			      BmpBitmapEncoder BmpEncoder = new BmpBitmapEncoder();
 			      BitmapFrame Frame = BitmapFrame.Create(srcImage);
@@ -134,7 +134,7 @@ namespace Azure.Image.Processing
 				      System.Windows.MessageBox.Show(e.Message.ToString());
 			      }
 		      }
-		      else if (iFileType == 2)//JPEG
+		      else if (iFileType == JPG_FILE)
 		      {
 			      JpegBitmapEncoder JpgEncoder = new JpegBitmapEncoder();
 			      BitmapFrame Frame = BitmapFrame.Create(srcImage);
@@ -150,7 +150,7 @@ namespace Azure.Image.Processing
 				      System.Windows.MessageBox.Show(e.Message.ToString());
 			      }
 		      }
-		      else if (iFileType == 1)//TIFF
+		      else if (iFileType == TIFF_FILE)
 		      {
 			      TiffBitmapEncoder TiffEncoder = new TiffBitmapEncoder();
 			      if (bCompressed == true)
@@ -188,7 +188,7 @@ namespace Azure.Image.Processing
                 {
                     srcImageInfo = new ImageInfo();
                 }
-                else if (srcImageInfo.CaptureType.Contains("Chemi")&&(srcImageInfo.LightSourceChan1==10)&&(srcImageInfo.IsInvertChecked_Mix == true) &&(iFileType==1))
+                else if (srcImageInfo.CaptureType.Contains("Chemi")&&(srcImageInfo.LightSourceChan1==10)&&(srcImageInfo.IsInvertChecked_Mix == true) &&(iFileType == TIFF_FILE))
                 { 
                     invertImage = MVImage.Invert(new WriteableBitmap(srcImage));
                 }
@@ -203,7 +203,7 @@ namespace Azure.Image.Processing
                 {
                     int width = invertImage.PixelWidth;
                     int height = invertImage.PixelHeight;
-                    int stride = (int)((WriteableBitmap)invertImage).BackBufferStride;
+                    int stride = ((WriteableBitmap)invertImage).BackBufferStride;
                     int pixelsSize = height * stride;
                     invertImage = BitmapSource.Create(width, height, 300, 300, invertImage.Format, invertImage.Palette, ((WriteableBitmap)invertImage).BackBuffer, pixelsSize, stride);
                 }
@@ -213,7 +213,7 @@ namespace Azure.Image.Processing
                 FileVersionInfo fileVersion = FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetEntryAssembly().Location);
                 srcImageInfo.SoftwareVersion = fileVersion.ProductVersion;
 
-                if (iFileType == 3)//BMP
+                if (iFileType == BMP_FILE)
                 {
                     BmpBitmapEncoder BmpEncoder = new BmpBitmapEncoder();
                     BitmapFrame Frame = BitmapFrame.Create(invertImage);
@@ -228,7 +228,7 @@ namespace Azure.Image.Processing
                         throw;
                     }
                 }
-                else if (iFileType == 2)//JPEG
+                else if (iFileType == JPG_FILE)
                 {
                     JpegBitmapEncoder JpgEncoder = new JpegBitmapEncoder();
                     if (invertImage.Metadata != null)
@@ -258,7 +258,7 @@ namespace Azure.Image.Processing
                     }
                     catch (Exception e)
                     {
-                        throw e; ;
+                        throw e;
                     }
                     finally
                     {
@@ -266,7 +266,7 @@ namespace Azure.Image.Processing
                         payload = null;
                     }
                 }
-                else if (iFileType == 1)//TIFF
+                else if (iFileType == TIFF_FILE)
                 {
                     TiffBitmapEncoder TiffEncoder = new TiffBitmapEncoder();
                     if (bCompressed == true)
@@ -309,7 +309,7 @@ namespace Azure.Image.Processing
                     }
                     catch (Exception e)
                     {
-                        throw e; ;
+                        throw e;
                     }
                 }
                 stream.Close();
@@ -749,7 +749,7 @@ namespace Azure.Image.Processing
 
             iBufWidthBytes = ((iWidth * bitmap.Format.BitsPerPixel + 31) / 32) * 4; //Get BitmapSource Step
             iDstBufWidthBytes = ((iWidth * DstPixelFormat.BitsPerPixel + 31) / 32) * 4; //Get BitmapSource Step
-            iBufSaturationWidthBytes = ((iWidth * bitmapSaturation.Format.BitsPerPixel + 31) / 32) * 4; ; //Get BitmapSource Step
+            iBufSaturationWidthBytes = ((iWidth * bitmapSaturation.Format.BitsPerPixel + 31) / 32) * 4; //Get BitmapSource Step
 
             try
             {
@@ -790,7 +790,7 @@ namespace Azure.Image.Processing
 
             int iWidth = bitmap.PixelWidth;
             int iHeight = bitmap.PixelHeight;
-            int iBufWidthBytes = bitmap.BackBufferStride; ;		//Get BitmapSource Step
+            int iBufWidthBytes = bitmap.BackBufferStride;		//Get BitmapSource Step
             byte* pSrc = null;
             byte* pDst = null;
             WriteableBitmap Ret = null;
@@ -900,7 +900,7 @@ namespace Azure.Image.Processing
             int iDstBufWidthBytes = ((bitmap.PixelWidth * DstPixelFormat.BitsPerPixel + 31) / 32) * 4; //Get BitmapSource Step
             pDst = new byte[iDstBufWidthBytes * bitmap.PixelHeight];
 
-            int iSaturationWidthBytes = ((bitmap.PixelWidth * bitmapSaturation.Format.BitsPerPixel + 31) / 32) * 4; ; //Get BitmapSource Step
+            int iSaturationWidthBytes = ((bitmap.PixelWidth * bitmapSaturation.Format.BitsPerPixel + 31) / 32) * 4; //Get BitmapSource Step
             pSaturation = new byte[iSaturationWidthBytes * bitmap.PixelHeight];
             bitmapSaturation.CopyPixels(pSaturation, iSaturationWidthBytes, 0);
 
@@ -1109,12 +1109,12 @@ namespace Azure.Image.Processing
                 Point BR = new Point();
                 A1.X = A.X;
                 A1.Y = A.Y;
-                B1.X = (long)Math.Floor((double)(B.X * cs - B.Y * si));
-                B1.Y = (long)Math.Floor((double)(B.X * si + B.Y * cs));
-                C1.X = (long)Math.Floor((double)(C.X * cs - C.Y * si));
-                C1.Y = (long)Math.Floor((double)(C.X * si + C.Y * cs));
-                D1.X = (long)Math.Floor((double)(D.X * cs - D.Y * si));
-                D1.Y = (long)Math.Floor((double)(D.X * si + D.Y * cs));
+                B1.X = (long)Math.Floor(B.X * cs - B.Y * si);
+                B1.Y = (long)Math.Floor(B.X * si + B.Y * cs);
+                C1.X = (long)Math.Floor(C.X * cs - C.Y * si);
+                C1.Y = (long)Math.Floor(C.X * si + C.Y * cs);
+                D1.X = (long)Math.Floor(D.X * cs - D.Y * si);
+                D1.Y = (long)Math.Floor(D.X * si + D.Y * cs);
                 Min.X = Math.Min(Math.Min(A1.X, B1.X), Math.Min(C1.X, D1.X));
                 Min.Y = Math.Min(Math.Min(A1.Y, B1.Y), Math.Min(C1.Y, D1.Y));
                 Max.X = Math.Max(Math.Max(A1.X, B1.X), Math.Max(C1.X, D1.X));
@@ -1244,15 +1244,15 @@ namespace Azure.Image.Processing
             //PIXEL_TYPE_8U_C3 = 3;
             //PIXEL_TYPE_16U_C3 = 4;
             if (pf == System.Windows.Media.PixelFormats.Gray8 || pf == System.Windows.Media.PixelFormats.Indexed8)
-                return 1;
+                return P8uC1;
             else if (pf == System.Windows.Media.PixelFormats.Gray16)
-                return 2;
+                return P16uC1;
             else if (pf == System.Windows.Media.PixelFormats.Bgr24)
-                return 3;
+                return P8uC3;
             else if (pf == System.Windows.Media.PixelFormats.Rgb48)
-                return 4;
+                return P16uC3;
             else if (pf == System.Windows.Media.PixelFormats.Rgb24)
-                return 5;
+                return P8uC3_1;
             else
                 return 0;
         }
@@ -1377,7 +1377,7 @@ namespace Azure.Image.Processing
                 if (bitmapR != null)
                 {
                     bitmapR.Lock();
-                    if ((iPixelType = GetPixelType(bitmapR.Format)) != 1 && iPixelType != 2)
+                    if ((iPixelType = GetPixelType(bitmapR.Format)) != P8uC1 && iPixelType != P16uC1)
                     {
                         return null;
                     }
@@ -1389,7 +1389,7 @@ namespace Azure.Image.Processing
                 if (bitmapG != null)
                 {
                     bitmapG.Lock();
-                    if ((iPixelType = GetPixelType(bitmapG.Format)) != 1 && iPixelType != 2)
+                    if ((iPixelType = GetPixelType(bitmapG.Format)) != P8uC1 && iPixelType != P16uC1)
                     {
                         return null;
                     }
@@ -1401,7 +1401,7 @@ namespace Azure.Image.Processing
                 if (bitmapB != null)
                 {
                     bitmapB.Lock();
-                    if ((iPixelType = GetPixelType(bitmapB.Format)) != 1 && iPixelType != 2)
+                    if ((iPixelType = GetPixelType(bitmapB.Format)) != P8uC1 && iPixelType != P16uC1)
                     {
                         return null;
                     }
@@ -1410,7 +1410,7 @@ namespace Azure.Image.Processing
                     iBufWidthBytes = ((bitmapB.PixelWidth * bitmapB.Format.BitsPerPixel + 31) / 32) * 4;
                     pB = (byte*)bitmapB.BackBuffer.ToPointer();
                 }
-                if (iPixelType == 1)
+                if (iPixelType == P8uC1)
                 {
                     iDstBufWidthBytes = ((iWidth * System.Windows.Media.PixelFormats.Bgr24.BitsPerPixel + 31) / 32) * 4;
                     DestBitmapPixelFormat = System.Windows.Media.PixelFormats.Bgr24;
@@ -1467,7 +1467,7 @@ namespace Azure.Image.Processing
 
         public unsafe static void Scale32fTo16u(float[] lSrcData, int iSrcStep, byte* lDstData, int iDstStep, int iWidth,int iHeight)
         {
-            int temp = Invoke.MVC_BUF_Scale32fTo16u(lSrcData, iSrcStep, lDstData, iDstStep, iWidth, iHeight);
+            Invoke.MVC_BUF_Scale32fTo16u(lSrcData, iSrcStep, lDstData, iDstStep, iWidth, iHeight);
         }
 
         public static void Sub16uTo16u(byte[] lSrc, byte[] lSrcDst, int iWidth, int iHeight)
@@ -1495,7 +1495,7 @@ namespace Azure.Image.Processing
             byte* pData = null;
             if (bitmap != null)
             {
-                if ((iPixelType = GetPixelType(bitmap.Format)) < 1 || (iPixelType > 5))//ensure bitmap format is supported.
+                if ((iPixelType = GetPixelType(bitmap.Format)) < P8uC1 || (iPixelType > P8uC3_1))//ensure bitmap format is supported.
                 {
                     return;
                 }
@@ -1528,7 +1528,7 @@ namespace Azure.Image.Processing
 
             byte* pSrcBuf = (byte*)srcBitmap.BackBuffer.ToPointer();
 
-            if (iPixelType == 1)
+            if (iPixelType == P8uC1)
             {
                 int nlower = 0;
                 int nupper = 0x100;
@@ -1565,7 +1565,7 @@ namespace Azure.Image.Processing
                 for (int i = 0; i < 0xFF; i++)
                 {
                     t = t + pHist1dim[0, i];
-                    if ((double)(t / sum) < rateRight)
+                    if ((t / sum) < rateRight)
                         dchmin = i;
 
                     t1 = t1 + pHist1dim[0, 0xFF - i];
@@ -1582,7 +1582,7 @@ namespace Azure.Image.Processing
                 return;
             }
            
-            else if (iPixelType == 3 || iPixelType == 5)
+            else if (iPixelType == P8uC3 || iPixelType == P8uC3_1)
             {
                 int nlower = 0;
                 int nupper = 0x100;
@@ -1629,7 +1629,7 @@ namespace Azure.Image.Processing
                 for (int i = 0; i < 0xFF; i++)
                 {
                     t = t + nHist[i];
-                    if ((double)(t / sum) < rateRight)
+                    if ((t / sum) < rateRight)
                         dchmin = i;
 
                     t1 = t1 + nHist[0xFF - i];
@@ -1645,7 +1645,7 @@ namespace Azure.Image.Processing
                 return;
             }
            
-            else if (iPixelType == 2)
+            else if (iPixelType == P16uC1)
             {
                 int nlower = 0;
                 int nupper = 0x10000;
@@ -1683,7 +1683,7 @@ namespace Azure.Image.Processing
                 for (int i = 0; i < 3000; i++)
                 {
                     t = t + pData[0, i];
-                    if ((double)(t / sum) < rateRight)
+                    if ((t / sum) < rateRight)
                         dchmin = i;
 
                     t1 = t1 + pData[0, 3000 - i];
@@ -1693,15 +1693,15 @@ namespace Azure.Image.Processing
                     if ((t / sum > rateRight) && (t1 / sum > rateLeft))
                         break;
                 }
-                dchmin = (int)(((double)dchmin + 0.5) * 21.845);
-                dchmax = (int)(((double)dchmax + 0.5) * 21.845);
+                dchmin = (int)((dchmin + 0.5) * 21.845);
+                dchmax = (int)((dchmax + 0.5) * 21.845);
 
                 nMaxValue = (int)dchmax;
                 nMinValue = (int)dchmin;
                 return;
             }
             
-            else if (4 == iPixelType)
+            else if (iPixelType == P16uC3)
             {
                 int nlower = 0;
                 int nupper = 0x10000;
@@ -1748,7 +1748,7 @@ namespace Azure.Image.Processing
                 for (int i = 0; i < 3000; i++)
                 {
                     t = t + nHist[i];
-                    if ((double)(t / sum) < rateRight)
+                    if ((t / sum) < rateRight)
                         dchmin = i;
 
                     t1 = t1 + nHist[3000 - i];
@@ -1758,8 +1758,8 @@ namespace Azure.Image.Processing
                     if ((t / sum > rateRight) && (t1 / sum > rateLeft))
                         break;
                 }
-                dchmin = (int)(((double)dchmin + 0.5) * 21.845);
-                dchmax = (int)(((double)dchmax + 0.5) * 21.845);
+                dchmin = (int)((dchmin + 0.5) * 21.845);
+                dchmax = (int)((dchmax + 0.5) * 21.845);
 
                 nMaxValue = (int)dchmax;
                 nMinValue = (int)dchmin;
@@ -1774,7 +1774,7 @@ namespace Azure.Image.Processing
 
             int iPixelType = GetPixelType(srcBitmap.Format);
 
-            if (iPixelType == 1)
+            if (iPixelType == P8uC1)
             {
                 int[,] nLevel = new int[1, nLevels];
                 int[,] pHistRet = new int[1, nLevels];
@@ -1792,7 +1792,7 @@ namespace Azure.Image.Processing
             }
 
             // RGB
-            else if (iPixelType == 3 || iPixelType == 5)
+            else if (iPixelType == P8uC3 || iPixelType == P8uC3_1)
             {
                 int[,] nLevel = new int[3, nLevels];
 
@@ -1820,7 +1820,7 @@ namespace Azure.Image.Processing
 
                 return pHistRet;
             }
-            else if (iPixelType == 2)
+            else if (iPixelType == P16uC1)
             {
 
                 int[,] nLevel = new int[1, nLevels];
@@ -1838,7 +1838,7 @@ namespace Azure.Image.Processing
                                     nLevelsRet, nLowerLevelRet, nUpperLevelRet);
                 return pHistRet;
             }
-            else if (4 == iPixelType)
+            else if (iPixelType == P16uC3)
             {
                 int[,] nLevel = new int[3, nLevels];
                 for (int i = 0; i < nLevels; i++)
@@ -1920,8 +1920,8 @@ namespace Azure.Image.Processing
             int height = srcImage.PixelHeight;
             int dstWidth = dstSize.Width;
             int dstHeight = dstSize.Height;
-            double dstWidthRate = (double)dstWidth / (double)width;
-            double dstHeightRate = (double)dstHeight / (double)height;
+            double dstWidthRate = (double)dstWidth / width;
+            double dstHeightRate = (double)dstHeight / height;
             int bitsPerPixel = srcImage.Format.BitsPerPixel;
             int iBufWidthBytes = ((width * bitsPerPixel + 31) / 32) * 4;
 
@@ -2051,7 +2051,7 @@ namespace Azure.Image.Processing
 
             int type = GetPixelType(bitmap.Format);
 
-            if (type == 1)
+            if (type == P8uC1)
             {
                 int[,] pLevels = new int[1, 256];
                 for (int i = 0; i < 256; i++)
@@ -2067,7 +2067,7 @@ namespace Azure.Image.Processing
 
                 return pResults;
             }
-            else if (5 == type)
+            else if (type == P8uC3_1)
             {
                 int[,] pLevels = new int[3, 256];
                 for (int i = 0; i < 256; i++)
@@ -2086,7 +2086,7 @@ namespace Azure.Image.Processing
 
                 return pResults;
             }
-            else if (type == 2)
+            else if (type == P16uC1)
             {
                 int[,] pLevels = new int[1, 65536];
                 for (int i = 0; i < 65536; i++)
@@ -2133,7 +2133,7 @@ namespace Azure.Image.Processing
 
             for (int i = 0; i < 65536; i++)
             {
-                normalisedHistogram[i] = (double)integerHistogram[0, i] / (double)number_pixels;
+                normalisedHistogram[i] = (double)integerHistogram[0, i] / number_pixels;
                 temp1 = temp1 + (normalisedHistogram[i] * i);
             }
 
@@ -2166,7 +2166,7 @@ namespace Azure.Image.Processing
                 module1 = module1 * c1;
                 c1 += normalisedHistogram[i];
                 c2 -= normalisedHistogram[i];
-                module1 = module1 + i * (double)normalisedHistogram[i];
+                module1 = module1 + i * normalisedHistogram[i];
                 if (c1 != 0)
                 {
                     module1 = module1 / c1; //Normalise module1.
@@ -2221,7 +2221,7 @@ namespace Azure.Image.Processing
                 }
             }
 
-            return (int)Math.Round((double)iMinValue + ((double)(iMaxValue - iMinValue)) / nLevels * (iThreshold + 1));
+            return (int)Math.Round(iMinValue + (double)(iMaxValue - iMinValue) / nLevels * (iThreshold + 1));
         }
 
         /// <summary>
@@ -2485,7 +2485,7 @@ namespace Azure.Image.Processing
             int width = srcImage.PixelWidth;
             int height = srcImage.PixelHeight;
             int resizeWidth = 600;
-            double resizeHeightMag = (double)resizeWidth / (double)(srcImage.PixelWidth);
+            double resizeHeightMag = (double)resizeWidth / srcImage.PixelWidth;
             int resizeHeight = (int)System.Math.Round(srcImage.PixelHeight * resizeHeightMag);
 
             srcImage = MVImage.ImageResize(srcImage, new System.Drawing.Size(resizeWidth, resizeHeight));
@@ -2498,7 +2498,7 @@ namespace Azure.Image.Processing
             int[] nHist = new int[65536];
             int[] rangeValue = new int[65536];
             double getMagBase = 0;
-            int pixelSum = (int)srcImage.PixelWidth * (int)srcImage.PixelHeight;
+            int pixelSum = srcImage.PixelWidth * srcImage.PixelHeight;
             int magTmp = 0;
 
             MVImage.ImageHistogramEven_16u_C1R(srcImage, nHist, rangeValue, 65536, 0, 65536);
@@ -2583,7 +2583,7 @@ namespace Azure.Image.Processing
             int width = srcImage.PixelWidth;
             int height = srcImage.PixelHeight;
             int resize1Width = 600;
-            double resize1HeightMag = (double)resize1Width / (double)srcImage.PixelWidth;
+            double resize1HeightMag = (double)resize1Width / srcImage.PixelWidth;
             int resize1Height = (int)System.Math.Round(srcImage.PixelHeight * resize1HeightMag);
 
             srcImage = MVImage.ImageResize(srcImage, new System.Drawing.Size(resize1Width, resize1Height));
@@ -2591,7 +2591,7 @@ namespace Azure.Image.Processing
             WriteableBitmap visibleImage = MVImage.RankVisibleFilter(srcImage, rankKernelSize);
 
             int resize2Width = 50;
-            double resize2HeightMag = (double)resize2Width / (double)srcImage.PixelWidth;
+            double resize2HeightMag = (double)resize2Width / srcImage.PixelWidth;
             int resize2Height = (int)System.Math.Round(srcImage.PixelHeight * resize2HeightMag);
 
             visibleImage = MVImage.ImageResize(visibleImage, new System.Drawing.Size(resize2Width, resize2Height));
@@ -2653,7 +2653,7 @@ namespace Azure.Image.Processing
                 throw new ArgumentException();
             }
 
-            int iPixelType = 1;
+            int iPixelType = P8uC1;
 
             //计算图像的宽高
             int width = srcImage.Width;
@@ -2726,7 +2726,7 @@ namespace Azure.Image.Processing
             int[] nHist = new int[65537];
             int[] rangeValue = new int[65537];
             double getMagBase = 0;
-            int pixelSum = (int)srcImage.PixelWidth * (int)srcImage.PixelHeight;
+            int pixelSum = srcImage.PixelWidth * srcImage.PixelHeight;
             int magTmp = 0;
             int iColumn = srcImage.PixelWidth;
             int iRow = srcImage.PixelHeight;
@@ -2813,7 +2813,7 @@ namespace Azure.Image.Processing
             int[] nHist = new int[65537];
             int[] rangeValue = new int[65537];
             double getMagBase = 0;
-            int pixelSum = (int)srcImage.PixelWidth * (int)srcImage.PixelHeight;
+            int pixelSum = srcImage.PixelWidth * srcImage.PixelHeight;
             int magTmp = 0;
             int iColumn = srcImage.PixelWidth;
             int iRow = srcImage.PixelHeight;
@@ -2940,7 +2940,7 @@ namespace Azure.Image.Processing
             int[] nHist = new int[65536];
             int[] rangeValue = new int[65536];
             double getMagBase = 0;
-            int pixelSum = (int)srcimg.PixelWidth * (int)srcimg.PixelHeight;
+            int pixelSum = srcimg.PixelWidth * srcimg.PixelHeight;
             int magTmp = 0;
             double dMean = 0, dStd = 0;
             iBlackValue = 0;
@@ -2983,7 +2983,7 @@ namespace Azure.Image.Processing
             int iHeight = srcBitmap.PixelHeight;
             int iBufWidthBytes = srcBitmap.BackBufferStride;
 
-            if (iPixelType == 1)
+            if (iPixelType == P8uC1)
             {
                 int nlower = 0;
                 int nupper = 0x100;
@@ -3008,7 +3008,7 @@ namespace Azure.Image.Processing
                 return;
             }
             
-            else if (iPixelType == 3 || iPixelType == 5)
+            else if (iPixelType == P8uC3 || iPixelType == P8uC3_1)
             {
                 int nlower = 0;
                 int nupper = 0x100;
@@ -3044,7 +3044,7 @@ namespace Azure.Image.Processing
                 return;
             }
             
-            else if (iPixelType == 2)
+            else if (iPixelType == P16uC1)
             {
                 int nlower = 0;
                 int nupper = 0x10000;
@@ -3064,14 +3064,14 @@ namespace Azure.Image.Processing
                     if (t / sum > rateRight)
                         break;
                 }
-                dchmax = (int)(((double)dchmax + 0.5) * 21.845);
+                dchmax = (int)((dchmax + 0.5) * 21.845);
 
                 nMaxValue = (int)dchmax;
                 nMinValue = Min(srcBitmap);
                 return;
             }
             
-            else if (4 == iPixelType)
+            else if (iPixelType == P16uC3)
             {
                 int nlower = 0;
                 int nupper = 0x10000;
@@ -3100,7 +3100,7 @@ namespace Azure.Image.Processing
                     if (t / sum > rateRight)
                         break;
                 }
-                dchmax = (int)(((double)dchmax + 0.5) * 21.845);
+                dchmax = (int)((dchmax + 0.5) * 21.845);
 
                 nMaxValue = (int)dchmax;
                 nMinValue = Min(srcBitmap);
