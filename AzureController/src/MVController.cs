@@ -6,7 +6,7 @@ using System.Text.RegularExpressions;   //for Regex
 
 namespace Azure.Controller
 {
-    #region Unmannaged API functino calls
+    #region Unmanaged API function calls
     public class SComInvoke
     {
         [DllImport("SerialComm.dll", EntryPoint = "SSCOM_Open")]

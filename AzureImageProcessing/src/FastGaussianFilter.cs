@@ -90,10 +90,10 @@ namespace Azure.Image.Processing
             // This scale factor cancels out, because each output is divided by the sum of the
             // weights it actually used.
             double preCalc = (ksize / (Math.Sqrt(2 * Math.PI) * sigma));
-            double picSigma = (sigma * sigma * 2);
+            double twoSigmaSquared = (sigma * sigma * 2);
             for (int i = 0; i < ksize; i++)
             {
-                kernelx[i] = preCalc * Math.Exp(-(((i - halfKSize) * (i - halfKSize)) / picSigma));
+                kernelx[i] = preCalc * Math.Exp(-(((i - halfKSize) * (i - halfKSize)) / twoSigmaSquared));
             }
 
             // The horizontal pass reads the clone and writes srcImage, so every sum sees

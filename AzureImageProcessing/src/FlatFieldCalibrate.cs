@@ -51,7 +51,7 @@ namespace Azure.Image.Processing
                             // Normal mode divides by the flat and rescales by the flat mean. For
                             // example, src 1000, flat 500 and mean 1000 give 2000. Pixels where
                             // the flat is 0 are left unchanged.
-                            int thisValue = (int)(0.5 + (dblFlatAve * (double)(pSrc[x]) / (double)(pFlat[x])));
+                            int thisValue = (int)(0.5 + (dblFlatAve * pSrc[x] / pFlat[x]));
                             // make sure this value is between 0 to 65535
                             if (thisValue > 65535)
                             {
@@ -72,7 +72,7 @@ namespace Azure.Image.Processing
                     {
                         // Reversed mode multiplies instead: src 2000, flat 500 and mean 1000 give
                         // 1000. Adding 0.5 rounds to nearest before the clamp to 0..65535.
-                        int thisValue = (int)(0.5 + (((double)(pSrc[x]) * (double)(pFlat[x])) / dblFlatAve));
+                        int thisValue = (int)(0.5 + (((double)pSrc[x] * pFlat[x]) / dblFlatAve));
                         // make sure this value is between 0 to 65535
                         if (thisValue > 65535)
                         {

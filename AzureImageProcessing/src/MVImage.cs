@@ -1290,7 +1290,7 @@ namespace Azure.Image.Processing
         }
         #endregion
 
-        #region Text Maks
+        #region Text Mask
         public static BitmapSource TextMask(BitmapSource bitmap, BitmapSource bitmapMask)
         {
             if (bitmap == null || bitmapMask == null)

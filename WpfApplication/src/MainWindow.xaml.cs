@@ -340,7 +340,7 @@ namespace WpfApplication
             }
         }
 
-        #region TextBox Veryfication
+        #region TextBox Verification
 
         private void TextBox_PreviewTextInput(object sender, TextCompositionEventArgs e)
         {
@@ -358,7 +358,7 @@ namespace WpfApplication
             return !regex.IsMatch(text);
         }
 
-        #endregion TextBox Veryfication
+        #endregion TextBox Verification
 
         /// <summary>
         /// On Return, the Text binding is pushed to its source at once instead of waiting for focus
@@ -513,8 +513,6 @@ namespace WpfApplication
             if (File.Exists(AdLayoutFileName))
             {
                 avalonDockHost.DockingManager.RestoreLayout(AdLayoutFileName);
-
-                string[] names = this.GetType().Assembly.GetManifestResourceNames();
             }
             else
             {

@@ -17,7 +17,7 @@ namespace WpfApplication
 			this.DataContext = Workspace.This.SendMail;
 		}
 
-		private void _CloseButton_Click(object _sender, System.Windows.RoutedEventArgs e)
+		private void _CloseButton_Click(object sender, System.Windows.RoutedEventArgs e)
 		{
 			// Hides the panel through the workspace flag rather than removing the control.
 			Workspace.This.IsShowSendMail = false;
